@@ -26,6 +26,7 @@ namespace lab_ksis_5
                     var HttpResponse = HttpSender.GetContext();
                     Console.WriteLine(HttpResponse.Request.ToString());
                     ProcessRequest(HttpResponse);
+                    HttpResponse.Response.Close();
                 }
             }
             catch
@@ -141,8 +142,8 @@ namespace lab_ksis_5
             if (Directory.Exists(Address))
             {
                 byte[] buffer = new byte[HttpResponse.Request.ContentLength64];
-                HttpResponse.Request.InputStream.Read(buffer, 0, buffer.Length);
-                string ServerData = System.Text.Encoding.ASCII.GetString(buffer);
+                HttpResponse.Request.InputStream.ReadExactly(buffer, 0, buffer.Length);
+                string ServerData = System.Text.Encoding.Latin1.GetString(buffer);
                 int temp = ServerData.IndexOf("name=\"");
                 string NameFile = ServerData.Substring(temp + 6);             
                 if (!(temp < NameFile.Length))
@@ -159,7 +160,7 @@ namespace lab_ksis_5
                     ServerData = ServerData.Substring(head);
                     head = ServerData.LastIndexOf("\r\n-----");
                     ServerData = ServerData.Substring(0, head);
-                    File.WriteAllBytes(Address + NameFile, System.Text.Encoding.ASCII.GetBytes(ServerData));
+                    File.WriteAllBytes(Address + NameFile, System.Text.Encoding.Latin1.GetBytes(ServerData));
                     SendResponce(HttpResponse, "File " + NameFile + " loaded", 200);
                 }
                 else
