@@ -25,7 +25,14 @@ namespace lab_ksis_5
 
                     var HttpResponse = HttpSender.GetContext();
                     Console.WriteLine(HttpResponse.Request.ToString());
-                    ProcessRequest(HttpResponse);
+                    try
+                    {
+                        ProcessRequest(HttpResponse);
+                    }
+                    catch
+                    {
+                        SendResponce(HttpResponse, "Exception", 500);
+                    }
                     HttpResponse.Response.Close();
                 }
             }
@@ -89,7 +96,7 @@ namespace lab_ksis_5
             }
             else if (key == "DELETE-DIRECTORY")
             {
-                if (Address == "/")
+                if (Path.GetRelativePath(Directory.GetCurrentDirectory() + @"/CloudDisc", Directory.GetCurrentDirectory() + @"/CloudDisc" + Address) == ".")
                 {
                     SendResponce(HttpResponse, "Insufficient permissions", 500);
                     return 0;
@@ -110,7 +117,7 @@ namespace lab_ksis_5
                 //последним должен быть адрес места назначения
                 Address = Address.Replace("...", " ");
                 string[] temp = Address.Split(' ');
-                if (CopyFile(HttpResponse, temp[0], temp[1]) == 0)
+                if (temp.Length < 2 || CopyFile(HttpResponse, temp[0], temp[1]) == 0)
                 {
                     SendResponce(HttpResponse, "Failed to copy file", 500);
                     return 0;
@@ -151,14 +158,26 @@ namespace lab_ksis_5
                     return 0;
                 }
                 temp = NameFile.IndexOf("\";");
+                if (temp < 0)
+                {
+                    return 0;
+                }
                 NameFile = NameFile.Substring(0, temp);
                 int head = ServerData.IndexOf("Content-Type:");
+                if (head < 0)
+                {
+                    return 0;
+                }
                 head = ServerData.IndexOf("\r\n\r\n", head);
                 head += 4;
-                if (head < ServerData.Length)
+                if (head < ServerData.Length && InCloudDisc(Address + NameFile))
                 {
                     ServerData = ServerData.Substring(head);
                     head = ServerData.LastIndexOf("\r\n-----");
+                    if (head < 0)
+                    {
+                        return 0;
+                    }
                     ServerData = ServerData.Substring(0, head);
                     File.WriteAllBytes(Address + NameFile, System.Text.Encoding.Latin1.GetBytes(ServerData));
                     SendResponce(HttpResponse, "File " + NameFile + " loaded", 200);
@@ -231,7 +250,7 @@ namespace lab_ksis_5
         static int GetInformation(HttpListenerContext HttpResponse, string FileName)
         {
             string FileNAddress = Directory.GetCurrentDirectory() + @"/CloudDisc" + FileName;
-            if (File.Exists(FileNAddress))
+            if (InCloudDisc(FileNAddress) && File.Exists(FileNAddress))
             {
                 HttpResponse.Response.StatusCode = 200;
                 HttpResponse.Response.ContentType = GetContentType(FileName);
@@ -263,9 +282,9 @@ namespace lab_ksis_5
         static int CopyFile(HttpListenerContext HttpResponse, string FileSourceName, string DirectoryDestinationName)
         {
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc";
-            if (File.Exists(Address + FileSourceName) && Directory.Exists(Address + DirectoryDestinationName))
+            if (InCloudDisc(Address + FileSourceName) && InCloudDisc(Address + DirectoryDestinationName) && File.Exists(Address + FileSourceName) && Directory.Exists(Address + DirectoryDestinationName))
             {
-                File.Copy(Address + FileSourceName, Address + DirectoryDestinationName + FileSourceName, true);
+                File.Copy(Address + FileSourceName, Address + DirectoryDestinationName + FileSourceName.Substring(FileSourceName.LastIndexOf('/')), true);
             }
             else
             {
@@ -281,7 +300,7 @@ namespace lab_ksis_5
         {
             //добавляется "/" не случайно, необходимо для Windows
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc" + DirectoryName;
-            if (Directory.Exists(Address))
+            if (InCloudDisc(Address) && Directory.Exists(Address))
             {
                 Directory.Delete(Address, true);
             }
@@ -299,7 +318,7 @@ namespace lab_ksis_5
         {
             //добавляется "/" не случайно, необходимо для Windows
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc" + DirectoryName;
-            if (Directory.Exists(Address))
+            if (!InCloudDisc(Address) || Directory.Exists(Address))
             {
                 return 0;
             }
@@ -315,7 +334,7 @@ namespace lab_ksis_5
         static int DeleteFile(HttpListenerContext HttpResponse, string FileName)
         {
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc" + FileName;
-            if (File.Exists(Address))
+            if (InCloudDisc(Address) && File.Exists(Address))
             {
                 File.Delete(Address);
             }
@@ -334,7 +353,7 @@ namespace lab_ksis_5
         static int SendFile(HttpListenerContext HttpResponse, string FileName)
         {
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc" + FileName;
-            if (File.Exists(Address))
+            if (InCloudDisc(Address) && File.Exists(Address))
             {
                 byte[] buffer = File.ReadAllBytes(Address);
                 try
@@ -352,7 +371,7 @@ namespace lab_ksis_5
             }
             else
             {
-                if (Directory.Exists(Address))
+                if (InCloudDisc(Address) && Directory.Exists(Address))
                 {
                     HttpResponse.Response.StatusCode = 200;
                     HttpResponse.Response.ContentType = "text/html";
@@ -414,6 +433,15 @@ namespace lab_ksis_5
                 return 0;
             }
             return 1;
+        }
+
+        /// <summary> 
+        /// Проверяет, что адрес не выходит за пределы папки CloudDisc
+        /// </summary>
+        static bool InCloudDisc(string Address)
+        {
+            string Relative = Path.GetRelativePath(Directory.GetCurrentDirectory() + @"/CloudDisc", Address);
+            return Relative != ".." && !Relative.StartsWith(".." + Path.DirectorySeparatorChar);
         }
 
         /// <summary> 

@@ -101,6 +101,13 @@ namespace Lab_KSIS_5_1.Tests
             Expect(Send("PUT", "/", Form()), HttpStatusCode.OK, "File pic.png loaded");
             Assert.Equal(Data, Send("GET", "/pic.png").Content.ReadAsByteArrayAsync().Result);
             Expect(Send("PUT", "/no-such-folder/", Form()), HttpStatusCode.InternalServerError, "Failed to load file");
+            // a part without the name's closing "; , without Content-Type, or without the closing boundary
+            foreach (string Part in new[] { "name=\"bad.txt\"\r\nContent-Type: text/plain\r\n\r\n{0}\r\n------Boundary1--", "name=\"bad.txt\"; filename=\"bad.txt\"\r\n\r\n{0}\r\n------Boundary1--", "name=\"bad.txt\"; filename=\"bad.txt\"\r\nContent-Type: text/plain\r\n\r\n{0}" })
+            {
+                var Content = new StringContent("------Boundary1\r\nContent-Disposition: form-data; " + string.Format(Part, new string('x', 100)));
+                Content.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=----Boundary1");
+                Expect(Send("PUT", "/", Content), HttpStatusCode.InternalServerError, "Failed to load file");
+            }
         }
 
         [Fact]
@@ -108,6 +115,8 @@ namespace Lab_KSIS_5_1.Tests
         {
             Expect(Send("CREATE-DIRECTORY", "/made"), HttpStatusCode.OK, "Created directory: /made");
             Assert.True(Directory.Exists(OnDisc("made")));
+            File.WriteAllText(OnDisc("made.txt"), "x");
+            Expect(Send("CREATE-DIRECTORY", "/made.txt"), HttpStatusCode.InternalServerError, "Exception");
         }
 
         [Fact]
@@ -125,6 +134,8 @@ namespace Lab_KSIS_5_1.Tests
             File.WriteAllText(OnDisc("old/inner/f.txt"), "x");
             Expect(Send("DELETE-DIRECTORY", "/old"), HttpStatusCode.OK, "Deleted directory: /old");
             Assert.False(Directory.Exists(OnDisc("old")));
+            Expect(Send("DELETE-DIRECTORY", "http://localhost:16600//"), HttpStatusCode.InternalServerError, "Insufficient permissions");
+            Assert.True(Directory.Exists(Fixture.Disc));
         }
 
         [Fact]
@@ -134,6 +145,11 @@ namespace Lab_KSIS_5_1.Tests
             Directory.CreateDirectory(OnDisc("dest"));
             Expect(Send("COPY-FILE-FROM-TO", "/src.txt.../dest"), HttpStatusCode.OK, "Copied /src.txt to directory: /dest");
             Assert.Equal("copied", File.ReadAllText(OnDisc("dest/src.txt")));
+            Directory.CreateDirectory(OnDisc("from"));
+            File.WriteAllText(OnDisc("from/inner.txt"), "inner");
+            Expect(Send("COPY-FILE-FROM-TO", "/from/inner.txt.../dest"), HttpStatusCode.OK, "Copied /from/inner.txt to directory: /dest");
+            Assert.Equal("inner", File.ReadAllText(OnDisc("dest/inner.txt")));
+            Expect(Send("COPY-FILE-FROM-TO", "/src.txt"), HttpStatusCode.InternalServerError, "Failed to copy file");
         }
 
         [Fact]
