@@ -353,7 +353,11 @@ namespace lab_ksis_5
         static int SendFile(HttpListenerContext HttpResponse, string FileName)
         {
             string Address = Directory.GetCurrentDirectory() + @"/CloudDisc" + FileName;
-            if (InCloudDisc(Address) && File.Exists(Address))
+            if (!InCloudDisc(Address))
+            {
+                return 0;
+            }
+            if (File.Exists(Address))
             {
                 byte[] buffer = File.ReadAllBytes(Address);
                 try
@@ -371,7 +375,7 @@ namespace lab_ksis_5
             }
             else
             {
-                if (InCloudDisc(Address) && Directory.Exists(Address))
+                if (Directory.Exists(Address))
                 {
                     HttpResponse.Response.StatusCode = 200;
                     HttpResponse.Response.ContentType = "text/html";
